@@ -316,6 +316,7 @@ namespace QuaroZa.Patcher
                     await Task.Run(() => DecodeAndVerify(f, part, tmp), ct).ConfigureAwait(false);
                     File.Move(tmp, staged, overwrite: true);
                     Files.TryDelete(part);
+                    Stats.Blob();
                     return;
                 }
                 catch (Exception ex) when (IsTransient(ex) || ex is BlobCorruptException)
@@ -327,13 +328,18 @@ namespace QuaroZa.Patcher
                         Files.TryDelete(part);
                         Files.TryDelete(tmp);
                     }
-                    if (attempt >= opt.MaxCloudRetries)
+                    if (attempt >= opt.Attempts)
                     {
                         throw Classify(ex);
                     }
-                    Progress.Note($"Retrying ({attempt + 1} of {opt.MaxCloudRetries})");
+                    Progress.Note($"Retrying ({attempt + 1} of {opt.Attempts})");
+                    Stats.Retry();
                     await Task.Delay(TimeSpan.FromMilliseconds(350L << Math.Min(attempt - 1, 5)), ct)
                         .ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not (OperationCanceledException or PatchException))
+                {
+                    throw Classify(ex); // not worth another try, but still a named failure
                 }
             }
         }
@@ -474,6 +480,7 @@ namespace QuaroZa.Patcher
         private static PatchException Classify(Exception e) => e switch
         {
             PatchException p => p,
+            BlobCorruptException => new PatchException(PatchErrorKind.Corrupt, $"A download kept arriving damaged ({e.Message})", e),
             HttpStatusException s => new PatchException(PatchErrorKind.Server, $"The download server answered {s.Status}", e),
             HttpRequestException or TimeoutException or TransientDownloadException
                 => new PatchException(PatchErrorKind.Network, e.Message, e),
@@ -587,7 +594,7 @@ namespace QuaroZa.Patcher
         /// fails once and works a beat later. Only that case retries; anything else propagates so
         /// the caller can report it instead of hanging.
         /// </summary>
-        private static void Retry(string path, Action action)
+        internal static void Retry(string path, Action action)
         {
             for (int attempt = 1; ; attempt++)
             {

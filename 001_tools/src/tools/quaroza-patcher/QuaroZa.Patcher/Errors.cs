@@ -16,3 +16,15 @@ public sealed class PatchException(PatchErrorKind kind, string message, Exceptio
 
 /// <summary>Aborts the swap partway through.</summary>
 public sealed class SimulatedCrashException() : Exception("simulated crash during the swap");
+
+/// <summary>A piece whose bytes are not what the manifest says; it is fetched again from scratch.</summary>
+public sealed class BlobCorruptException(string message) : Exception(message);
+
+/// <summary>A download that broke off in a way that is worth trying again.</summary>
+public sealed class TransientDownloadException(string message) : Exception(message);
+
+/// <summary>The server answered a piece with an error status.</summary>
+public sealed class HttpStatusException(int status) : Exception($"the server answered {status}")
+{
+    public int Status { get; } = status;
+}

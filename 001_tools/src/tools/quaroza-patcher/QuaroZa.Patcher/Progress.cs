@@ -13,6 +13,8 @@ public sealed class ProgressCounter
     public long Total => Interlocked.Read(in _total);
     public int FilesDone => Volatile.Read(in _filesDone);
     public int FilesTotal => Volatile.Read(in _filesTotal);
+    /// <summary>The latest word on what is happening, such as a retry.</summary>
+    public string? LastNote { get; private set; }
 
     public void Start(PatchPhase phase, long total, int files)
     {
@@ -24,6 +26,7 @@ public sealed class ProgressCounter
     }
     public void Add(long bytes) => Interlocked.Add(ref _done, bytes);
     public void FileDone() => Interlocked.Increment(ref _filesDone);
+    public void Note(string text) => LastNote = text;
     public void Finish() => _phase = PatchPhase.Idle;
 }
 
