@@ -22,7 +22,7 @@ namespace QuaroZa.Patcher
         public GamePatcher(Installation inst, Uri pcBase, HttpClient http, Action<string>? log = null)
         {
             _inst = inst;
-            _pcBase = pcBase.AbsoluteUri.EndsWith('/') ? pcBase : new Uri(pcBase.AbsoluteUri + "/");
+            _pcBase = ReleaseFeed.EnsureSlash(pcBase);
             _http = http;
             _log = log ?? (_ => { });
         }

@@ -86,20 +86,21 @@ public sealed class Installation
         {
             Directory.Delete(StateDir, recursive: true);
         }
-        DeleteEmptyFolders(Root);
-        if (Directory.Exists(Root) && !Directory.EnumerateFileSystemEntries(Root).Any())
-        {
-            Directory.Delete(Root);
-        }
+        DeleteIfEmpty(Root);
     }
 
-    private static void DeleteEmptyFolders(string root)
+    /// <summary>Removes the empty folders under root, then root itself if nothing is left in it.</summary>
+    private static void DeleteIfEmpty(string root)
     {
         if (!Directory.Exists(root)) return;
         // Deepest first, so a folder whose only content was empty folders goes too.
         foreach (var dir in Directory.EnumerateDirectories(root, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
         {
             Files.PruneEmptyDirs(dir, root);
+        }
+        if (!Directory.EnumerateFileSystemEntries(root).Any())
+        {
+            Directory.Delete(root);
         }
     }
 
@@ -120,11 +121,7 @@ public sealed class Installation
             progress.Add(file.Length);
             progress.FileDone();
         }
-        DeleteEmptyFolders(from.Root);
-        if (!Directory.EnumerateFileSystemEntries(from.Root).Any())
-        {
-            Directory.Delete(from.Root);
-        }
+        DeleteIfEmpty(from.Root);
         progress.Finish();
         return new Installation(root); // reads the state that came along
     }
