@@ -427,7 +427,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         {
             _remoteError = ex;
             Log.Write($"manifest: {ex.Kind}: {ex.Message}");
-            if (ex.Kind is PatchErrorKind.NoReleaseForPlatform)
+            if (ex.Kind is PatchErrorKind.Rejected)
             {
                 _remote = null;
             }
@@ -696,7 +696,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         {
             _timer.Stop();
             Log.Write($"{kind} failed: {ex}");
-            ShowError(new PatchException(PatchErrorKind.FilesDamaged, ex.Message, ex), () => RunWorkAsync(kind));
+            ShowError(new PatchException(PatchErrorKind.Io, ex.Message, ex), () => RunWorkAsync(kind));
         }
         finally
         {
@@ -747,7 +747,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         long done = p.Done, total = p.Total;
         switch (p.Phase)
         {
-            case PatchPhase.Verifying:
+            case PatchPhase.Checking:
                 StatusTitle = _workKind == "repair" ? "Checking game files" : WorkTitle(_workKind);
                 Progress = total > 0 ? (double)done / total : 0;
                 ProgressText = total > 0 ? Format.Size(done) + " of " + Format.Size(total) : "";
@@ -1099,7 +1099,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         catch (Exception ex)
         {
             Log.Write($"move failed: {ex}");
-            ShowError(new PatchException(PatchErrorKind.FilesDamaged, ex.Message, ex), () => MoveAsync(picked));
+            ShowError(new PatchException(PatchErrorKind.Io, ex.Message, ex), () => MoveAsync(picked));
         }
     }
 
@@ -1129,17 +1129,17 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         {
             (title, detail) = e?.Kind switch
                               {
-                                  PatchErrorKind.NetworkFailed => ("Can't reach the download server", "Check your internet connection, then retry."),
-                                  PatchErrorKind.ServerFailed => ("The download server had a problem", "It's on our end. Try again in a few minutes."),
-                                  PatchErrorKind.NoReleaseForPlatform => ("The update didn't pass its safety check",
+                                  PatchErrorKind.Network => ("Can't reach the download server", "Check your internet connection, then retry."),
+                                  PatchErrorKind.Server => ("The download server had a problem", "It's on our end. Try again in a few minutes."),
+                                  PatchErrorKind.Rejected => ("The update didn't pass its safety check",
                                                                           "Nothing was changed on this PC. Try again later; if it keeps happening, tell us on Discord."),
-                                  PatchErrorKind.HashMismatch => ("A download kept arriving damaged",
+                                  PatchErrorKind.Corrupt => ("A download kept arriving damaged",
                                                                   "Nothing broken was installed. Retry; if it keeps happening, try a different connection."),
-                                  PatchErrorKind.NoSpace => ("Not enough space on " + (e.Drive ?? "the drive"),
+                                  PatchErrorKind.DiskFull => ("Not enough space on " + (e.Drive ?? "the drive"),
                                                              e.NeedBytes > 0
                                                                  ? $"Needs {Format.Size(e.NeedBytes)}, {Format.Size(e.FreeBytes)} free. Free some space or move the game in Settings."
                                                                  : "Free some space, then retry."),
-                                  PatchErrorKind.FilesLocked => ("A game file is in use",
+                                  PatchErrorKind.InUse => ("A game file is in use",
                                                                  "Close QuaroZa (and anything else using its files), then retry."),
                                   _ => ("Something went wrong with the game files", "Retry. If it keeps happening, the log in Settings has the details."),
                               };
@@ -1161,7 +1161,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
 
     private async Task RefreshNewsAsync()
     {
-        List<NewsFeed.Entry>? entries = await NewsFeed.FetchAsync(_http, _baseUrl);
+        List<NewsFeed.Entry>? entries = await NewsFeed.FetchAsync(_http, _baseUrl, default);
         if (entries != null)
         {
             LoadNews(entries);
