@@ -31,7 +31,7 @@ try
     var options = new PatchOptions();
     options.Limiter.BytesPerSecond = (long)(double.Parse(Option("--limit", "0"), CultureInfo.InvariantCulture) * 1024 * 1024);
     await patcher.ApplyAsync(plan, options, cts.Token);
-    Console.WriteLine($"{plan.Kind} to {release.Version} (seq {release.Seq}) done: {patcher.Stats}");
+    Console.WriteLine($"{release.Version} (seq {release.Seq}) is in place"); // the patcher's log has already given the stats
     return 0;
 }
 catch (OperationCanceledException)

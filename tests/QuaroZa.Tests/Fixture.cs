@@ -22,12 +22,15 @@ public abstract class Fixture : IDisposable
         => new() { Version = $"1.{seq}.0", Seq = seq, Exe = "QuaroZa.exe", Files = [.. files] };
 
     /// <summary>Puts the release's files in place with the given contents.</summary>
-    protected static void Write(Installation inst, params (string Path, string Text)[] files)
+    protected static void Write(Installation inst, params (string Path, string Text)[] files) => Write(inst.Root, files);
+
+    /// <summary>Writes the files, folders and all, under root.</summary>
+    protected static void Write(string root, params (string Path, string Text)[] files)
     {
         foreach (var (path, text) in files)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(inst.FullPath(path))!);
-            File.WriteAllText(inst.FullPath(path), text);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, path))!);
+            File.WriteAllText(Path.Combine(root, path), text);
         }
     }
 }

@@ -36,11 +36,7 @@ public abstract class ServerFixture : Fixture, IAsyncLifetime
     /// <summary>Writes these files into the game folder, then publishes the folder as release 1.seq.0.</summary>
     protected ReleaseManifest Publish(long seq, params (string Path, string Text)[] files)
     {
-        foreach (var (path, text) in files)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Game, path))!);
-            File.WriteAllText(Path.Combine(Game, path), text);
-        }
+        Write(Game, files);
         return BuildServer.Program.Publish(Game, Site, $"1.{seq}.0", seq, "live", "QuaroZa.exe", null, Key);
     }
 
