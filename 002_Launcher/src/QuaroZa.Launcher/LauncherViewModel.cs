@@ -1046,7 +1046,16 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
         State = UiState.Busy;
         SetStatus("Uninstalling the game", "");
         Installation inst = _inst;
-        await Task.Run(inst.Uninstall);
+        try
+        {
+            await Task.Run(inst.Uninstall);
+        }
+        catch (Exception ex)
+        {
+            Log.Write($"uninstall failed: {ex}");
+            ShowError(new PatchException(PatchErrorKind.Io, ex.Message, ex), UninstallGameAsync);
+            return;
+        }
         Log.Write("game uninstalled from " + inst.Root);
         _installed = null;
         _inst = null;
