@@ -114,23 +114,23 @@ namespace QuaroZa.Patcher
                         string hash;
                         try
                         {
-                            hash = Files.Sha256Of(w.Item2.FullName, n => Progress.Add(n), ct);
+                            hash = Files.Sha256Of(w.Info.FullName, n => Progress.Add(n), ct);
                         }
                         catch (IOException)
                         {
-                            bad.Add(w.Item1); // unreadable now; let the download replace it
+                            bad.Add(w.File); // unreadable now; let the download replace it
                             return;
                         }
                         catch (UnauthorizedAccessException)
                         {
-                            bad.Add(w.Item1);
+                            bad.Add(w.File);
                             return;
                         }
 
-                        _inst.Cache.Set(w.Item1.Path, w.Item2, hash);
-                        if (!string.Equals(hash, w.Item1.Sha256, StringComparison.OrdinalIgnoreCase))
+                        _inst.Cache.Set(w.File.Path, w.Info, hash);
+                        if (!string.Equals(hash, w.File.Sha256, StringComparison.OrdinalIgnoreCase))
                         {
-                            bad.Add(w.Item1);
+                            bad.Add(w.File);
                         }
                         Progress.FileDone();
                     });
@@ -631,7 +631,7 @@ namespace QuaroZa.Patcher
                     throw new BlobCorruptException($"{compressed.Length:N0} B, expected {f.CSize:N0}");
                 }
 
-                Stream source = f.Enc == "zstd" ? new DecompressionStream(compressed, 128 * 1024, false, true) : compressed;
+                Stream source = f.Enc == Encodings.Zstd ? new DecompressionStream(compressed, 128 * 1024, false, true) : compressed;
                 using (source)
                 using (var output = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
                 using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
@@ -665,7 +665,7 @@ namespace QuaroZa.Patcher
                     }
                 }
             }
-            catch (global::ZstdSharp.ZstdException ex)
+            catch (ZstdException ex)
             {
                 // A piece that won't unpack is a corrupt download.
                 throw new BlobCorruptException("can't unpack: " + ex.Message);
