@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using WpfKey = System.Windows.Input.Key;
-using UiState = QuaroZa.Launcher.UiState;
 
 namespace QuaroZa.Launcher;
 
@@ -102,7 +101,7 @@ public partial class MainWindow : Window
         Dispatcher.BeginInvoke(() =>
         {
             var target = focus ?? (overlay == SettingsOverlay ? SettingsDone
-                        : overlay == UninstallOverlay ? (IInputElement)UninstallCancel : InstallGo);
+                        : overlay == UninstallOverlay ? UninstallCancel : InstallGo);
             Keyboard.Focus(target);
             if (target is TextBox tb) tb.SelectAll();
         }, System.Windows.Threading.DispatcherPriority.Input);

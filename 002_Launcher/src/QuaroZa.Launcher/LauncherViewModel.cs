@@ -668,8 +668,7 @@ public sealed class LauncherViewModel : INotifyPropertyChanged
 
         try
         {
-            ReleaseManifest target = _remote;
-            PatchPlan plan = await _patcher.PlanAsync(target, kind == "repair", _workCts.Token);
+            PatchPlan plan = await _patcher.PlanAsync(_remote, kind == "repair", _workCts.Token);
             await _patcher.ApplyAsync(plan, new PatchOptions { Parallel = Math.Clamp(_settings.Parallel, 1, 8), Limiter = _limiter }, _workCts.Token);
 
             _installed = _inst.LoadInstalled();
